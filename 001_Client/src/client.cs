@@ -8,7 +8,6 @@ using System.Xml;
 using Microsoft.Web.Services3;
 using Microsoft.Web.Services3.Addressing;
 using Microsoft.Web.Services3.Messaging;
-using Microsoft.Web.Services3.Referral;
 
 namespace Client
 {

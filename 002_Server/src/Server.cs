@@ -5,7 +5,6 @@ using System.Xml;
 using System.Text;
 
 using Microsoft.Web.Services3;
-using Microsoft.Web.Services3.Routing;
 using Microsoft.Web.Services3.Addressing;
 
 
@@ -66,6 +65,8 @@ namespace Server
 				// after a startup failure, so the exception stays on screen until Enter is
 				// pressed.
 				Console.ReadLine();
+				// The queue provider's threads would keep the process alive after Main returns.
+				Environment.Exit(0);
 			}
 		}
 
