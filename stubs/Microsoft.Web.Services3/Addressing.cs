@@ -43,7 +43,7 @@ namespace Microsoft.Web.Services3.Addressing
 	{
 		private Uri value;
 
-		public Via(Uri value)
+		private Via(Uri value)
 		{
 			this.value = value;
 		}
@@ -85,7 +85,7 @@ namespace Microsoft.Web.Services3.Addressing
 	{
 		internal string Value;
 
-		public Action(string value)
+		private Action(string value)
 		{
 			Value = value;
 		}
