@@ -266,8 +266,13 @@ namespace Client
 				using (TransactionScope scope = new TransactionScope(dtx))
 				{
 					string ff = myState.ii + ", " + myState.ticketId + ": " + myState.text;
-					base.Destination.ReferenceProperties = WorkflowContext(myState.ticketId);
-					this.SendOneWay("Bar", ff);
+					// The five workers share this client's destination, so each sets its ticket
+					// and sends under one lock: no other ticket can replace it in between.
+					lock (base.Destination)
+					{
+						base.Destination.ReferenceProperties = WorkflowContext(myState.ticketId);
+						this.SendOneWay("Bar", ff);
+					}
 
 					Console.WriteLine("Press key 'a' to abort this workflow or any key to continue ...");
 					// Each of the five workers waits for its own key press on the same console, so
