@@ -31,19 +31,17 @@ namespace Client
 					int numberOfTestLoops = System.Convert.ToInt32(args.Length == 0 ? defaultLoops : args[0]);
 
 					// 2. Get a break point status
-					bool mfBP = System.Convert.ToBoolean(ConfigurationManager.AppSettings["breakpointInTestLoop"]);
-					bool qrp = System.Convert.ToBoolean(ConfigurationManager.AppSettings["breakpointInTestLoop"]);
-					bool mt = System.Convert.ToBoolean(ConfigurationManager.AppSettings["multipleTransactionalMessages"]);
+					bool breakpointInTestLoop = System.Convert.ToBoolean(ConfigurationManager.AppSettings["breakpointInTestLoop"]);
+					bool multipleTransactionalMessages = System.Convert.ToBoolean(ConfigurationManager.AppSettings["multipleTransactionalMessages"]);
 
 					// 3. Create an endpoint reference to a DESTINATION   
 					      EndpointReference myDest = new EndpointReference(new Uri("urn:myReceiver"), new Uri("soap.msmq://localhost/private/reqchannel")); // via localhost (static)
-					      EndpointReference myErr = new EndpointReference(new Uri("urn:myError"), new Uri("soap.msmq://localhost/private/reqchannel_error")); // via localhost (static)
 					      EndpointReference myAck = new EndpointReference(new Uri("urn:myAck"), new Uri("soap.msmq://localhost/private/reqchannel_ack")); // via localhost (static)
 							       SoapSender mySender = new SoapSender(myDest);
 							       mySender.Destination.ReferenceProperties = CreateReferenceProperties("My filter ABC");
 
 
-							       if (mt)
+							       if (multipleTransactionalMessages)
 							       {
 								       mqTx = new MessageQueueTransaction();
 								       mqTx.Begin();
@@ -55,7 +53,7 @@ namespace Client
 
 								       // When enabled, this pauses before each send until Enter is
 								       // pressed.
-								       if (mfBP) Console.ReadLine();
+								       if (breakpointInTestLoop) Console.ReadLine();
 
 								       SoapEnvelope soap = new SoapEnvelope();
 								       soap.Context.Addressing.Action = (Microsoft.Web.Services3.Addressing.Action)"myReceiver";
@@ -68,7 +66,7 @@ namespace Client
 								       mySender.Send(soap);
 							       }
 
-							       if (mt)
+							       if (multipleTransactionalMessages)
 							       {
 								       Console.WriteLine("\nPress 'a' key to abort transaction or any key to continue");
 								       // Only 'a' aborts. Any other key leaves the transaction
