@@ -56,7 +56,7 @@ namespace Client
 								       if (breakpointInTestLoop) Console.ReadLine();
 
 								       SoapEnvelope soap = new SoapEnvelope();
-								       soap.Context.Addressing.Action = (Microsoft.Web.Services3.Addressing.Action)"myReceiver";
+								       soap.Context.Addressing.Action = "myReceiver";
 								       soap.SetBodyObject(String.Format("id={0}, Say: Hi, Alex", i));
 
 								       // mqTx is null unless multipleTransactionalMessages is
@@ -89,7 +89,7 @@ namespace Client
 							       mc.Destination.ReferenceProperties = CreateReferenceProperties("My filter ABC");
 
 							       SoapEnvelope soap2 = new SoapEnvelope();
-							       soap2.Context.Addressing.Action = (Microsoft.Web.Services3.Addressing.Action)"myService";
+							       soap2.Context.Addressing.Action = "myService";
 							       // Replies to this message are addressed to the ack queue, not
 							       // to the request queue.
 							       soap2.Context.Addressing.ReplyTo = new ReplyTo(myAck);
