@@ -214,7 +214,7 @@ namespace Client
 			public DependentTransaction dtx;
 			public string ticketId;
 			public string text;
-			public int ii;
+			public int index;
 		}
 
 		[SoapMethod("Bar")]
@@ -237,7 +237,7 @@ namespace Client
 					state.dtx = Transaction.Current.DependentClone(DependentCloneOption.BlockCommitUntilComplete);
 					state.ticketId = System.Guid.NewGuid().ToString();
 					state.text = text;
-					state.ii = i;
+					state.index = i;
 
 					ThreadPool.QueueUserWorkItem(new WaitCallback(MyWorker), state);
 
@@ -257,26 +257,24 @@ namespace Client
 			try
 			{
 				MyState myState = state as MyState;
-				DependentTransaction dtx = myState.dtx;
 
 				// Entering a scope on the dependent clone makes SendOneWay run inside the caller's
 				// transaction on this pool thread.
-				using (TransactionScope scope = new TransactionScope(dtx))
+				using (TransactionScope scope = new TransactionScope(myState.dtx))
 				{
-					string ff = myState.ii + ", " + myState.ticketId + ": " + myState.text;
+					string body = myState.index + ", " + myState.ticketId + ": " + myState.text;
 					// The five workers share this client's destination, so each sets its ticket
 					// and sends under one lock: no other ticket can replace it in between.
 					lock (base.Destination)
 					{
 						base.Destination.ReferenceProperties = WorkflowContext(myState.ticketId);
-						this.SendOneWay("Bar", ff);
+						this.SendOneWay("Bar", body);
 					}
 
 					Console.WriteLine("Press key 'a' to abort this workflow or any key to continue ...");
 					// Each of the five workers waits for its own key press on the same console, so
 					// the prompts may interleave.
-					ConsoleKeyInfo kk = Console.ReadKey(true);
-					if (kk.Key == ConsoleKey.A)
+					if (Console.ReadKey(true).Key == ConsoleKey.A)
 						throw new Exception("The workflow has been aborted");
 					scope.Complete();
 				}
