@@ -193,7 +193,7 @@ namespace Client
 			SoapEnvelope responseEnvelope = this.SendRequestResponse("Echo", requestEnvelope);
 
 			// The reply body is read back as a string.
-			return (string)responseEnvelope.GetBodyObject(Type.GetType("System.String"));
+			return (string)responseEnvelope.GetBodyObject(typeof(string));
 		}
 	}
 
